@@ -165,7 +165,7 @@ internal sealed class InstallerForm : Form
 
     private void Browse()
     {
-        using var dialog = new FolderBrowserDialog { Description = "Choose where to install PixelMark", SelectedPath = _path.Text, UseDescriptionForTitle = true };
+        using var dialog = new FolderBrowserDialog { Description = "Choose where to install PixelMark", SelectedPath = _path.Text };
         if (dialog.ShowDialog(this) == DialogResult.OK) _path.Text = Path.Combine(dialog.SelectedPath, "PixelMark");
     }
 
@@ -184,7 +184,7 @@ internal sealed class InstallerForm : Form
             _status.Text = "Checking installer payload…";
             // The payload is hashed and verified before the destination is validated or anything
             // is written.
-            await using var payload = await OpenVerifiedPayloadAsync(_cts.Token);
+            using var payload = await OpenVerifiedPayloadAsync(_cts.Token);
             ValidateInstallDestination(installDir);
             using var archive = new ZipArchive(payload, ZipArchiveMode.Read, true);
             // Entries with an empty Name are directory markers; they are left out of the size
@@ -218,8 +218,8 @@ internal sealed class InstallerForm : Form
                     if (string.IsNullOrEmpty(entry.Name)) { Directory.CreateDirectory(target); continue; }
                     Directory.CreateDirectory(Path.GetDirectoryName(target)!);
                     _status.Text = "Installing " + entry.FullName;
-                    await using (var input = entry.Open())
-                    await using (var output = new FileStream(target, FileMode.Create, FileAccess.Write, FileShare.None, 1 << 20, true))
+                    using (var input = entry.Open())
+                    using (var output = new FileStream(target, FileMode.Create, FileAccess.Write, FileShare.None, 1 << 20, true))
                     {
                         var buffer = new byte[1 << 20];
                         int read;
