@@ -46,11 +46,13 @@ internal sealed class InstallerForm : Form
         var subtitle = new Label { Text = "Photo and PDF watermarking • everything stays on this PC", AutoSize = false, Size = new Size(560, 44), Location = new Point(31, 70) };
         var pathLabel = new Label { Text = "Install location", Font = new Font("Segoe UI", 9F, FontStyle.Bold), AutoSize = true, Location = new Point(31, 120) };
         _path.Text = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Programs", "PixelMark");
-        _path.SetBounds(31, 143, 558, 28);
+        _path.SetBounds(31, 143, 448, 28);
         _path.ReadOnly = true;
         _path.TabStop = false;
         _path.BackColor = Color.WhiteSmoke;
         _path.AccessibleName = "Install location";
+        _browse.Text = "Browse…"; _browse.Size = new Size(100, 34); _browse.Location = new Point(489, 140);
+        _browse.Click += (_, _) => Browse();
 
         _agree.Text = "I agree to the PixelMark licence terms";
         _agree.AutoSize = true;
@@ -85,7 +87,7 @@ internal sealed class InstallerForm : Form
         _install.Click += async (_, _) => await InstallAsync();
         _agree.CheckedChanged += (_, _) => _install.Enabled = _agree.Checked && _cts == null && PayloadAvailable;
 
-        Controls.AddRange(new Control[] { title, subtitle, pathLabel, _path, _agree, licence, privacy, _desktopShortcut, _launch, _explorer, _status, _progress, cancel, _install });
+        Controls.AddRange(new Control[] { title, subtitle, pathLabel, _path, _browse, _agree, licence, privacy, _desktopShortcut, _launch, _explorer, _status, _progress, cancel, _install });
         CancelButton = cancel; AcceptButton = _install;
         ResumeLayout(false); PerformLayout();
         // In silent mode the licence is treated as accepted, launch is off, and the desktop
