@@ -147,4 +147,29 @@ public sealed class SetupTests : IDisposable
         Assert.Equal("new PixelMark.exe", File.ReadAllText(Path.Combine(InstallDir, "PixelMark.exe")));
         Assert.Equal(setup.Length, new FileInfo(Path.Combine(InstallDir, "PixelMark-Uninstall.exe")).Length);
     }
+
+    [Fact]
+    public void UninstallRemovesOnlyARegisteredInstall()
+    {
+        const string menuKey = @"Software\Classes\Directory\shell\PixelMark";
+        var shortcut = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory), "PixelMark.lnk");
+        Directory.CreateDirectory(InstallDir);
+        File.WriteAllText(Path.Combine(InstallDir, "PixelMark.exe"), "app");
+        Directory.CreateDirectory(Path.GetDirectoryName(shortcut)!);
+        File.WriteAllText(shortcut, "link");
+        using (var key = Registry.CurrentUser.CreateSubKey(menuKey + @"\command")) key.SetValue("", "PixelMark.exe");
+        // Like the installed PixelMark-Uninstall.exe, the uninstaller runs with no DLL beside it.
+        Directory.CreateDirectory(Path.Combine(_work, "alone"));
+        File.Copy(Path.Combine(_work, "Setup.exe"), Path.Combine(_work, "alone", "PixelMark-Uninstall.exe"));
+
+        Assert.Equal(1, RunSetup(@"alone/PixelMark-Uninstall.exe", "--uninstall --silent"));
+        Assert.True(File.Exists(Path.Combine(InstallDir, "PixelMark.exe")) && File.Exists(shortcut));
+        using (var key = Registry.CurrentUser.OpenSubKey(menuKey)) Assert.NotNull(key);
+
+        using (var key = Registry.CurrentUser.CreateSubKey(UninstallKey)) key.SetValue("InstallLocation", InstallDir);
+        Assert.Equal(0, RunSetup(@"alone/PixelMark-Uninstall.exe", "--uninstall --silent"));
+        Assert.False(Directory.Exists(InstallDir) || File.Exists(shortcut));
+        using (var key = Registry.CurrentUser.OpenSubKey(UninstallKey)) Assert.Null(key);
+        using (var key = Registry.CurrentUser.OpenSubKey(menuKey)) Assert.Null(key);
+    }
 }
