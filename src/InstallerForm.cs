@@ -21,7 +21,7 @@ internal sealed class InstallerForm : Form
     private string PayloadPath => Path.Combine(AppContext.BaseDirectory, $"PixelMark-Payload-{Program.Version}.zip");
     private string HashPath => PayloadPath + ".sha256";
     private bool PayloadAvailable => EmbeddedPayload.Locate() != null || File.Exists(PayloadPath);
-    private Stream OpenPayloadStream() => EmbeddedPayload.Locate() is { } loc
+    private Stream OpenPayloadStream() => EmbeddedPayload.Locate() != null
         ? EmbeddedPayload.Open()
         : new FileStream(PayloadPath, FileMode.Open, FileAccess.Read, FileShare.Read, 4194304, true);
     protected override bool ShowWithoutActivation => StoreSupport.Silent;
