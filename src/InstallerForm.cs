@@ -339,7 +339,7 @@ internal sealed class InstallerForm : Form
     /// Trailing separators are removed so "C:\Apps\PixelMark\" and "C:\Apps\PixelMark" compare
     /// equal; comparisons elsewhere ignore case.
     /// </summary>
-    private static string NormalizePath(string path) => Path.GetFullPath(path).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
+    internal static string NormalizePath(string path) => Path.GetFullPath(path).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
 
     private static void TryDeleteDirectory(string path) { try { if (Directory.Exists(path)) Directory.Delete(path, true); } catch { } }
 

@@ -49,7 +49,7 @@ internal static class Program
         // Windows can't delete a running exe, so the uninstaller in the install folder hands over
         // to a copy of itself in the temp folder.
         var self = Application.ExecutablePath;
-        if (self.StartsWith(Path.GetFullPath(installDir).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
+        if (self.StartsWith(InstallerForm.NormalizePath(installDir) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
         {
             var copy = Path.Combine(Path.GetTempPath(), "PixelMark-Uninstall-" + Guid.NewGuid().ToString("N") + ".exe");
             File.Copy(self, copy);
